@@ -5,7 +5,9 @@ namespace TeldeVik.Core;
 public sealed class SettingsStore
 {
     private static string SettingsPath => Path.Combine(
-        Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "DaysOfBritannia", "settings.json");
+        Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.DoNotVerify),
+        "DaysOfBritannia",
+        "settings.json");
 
     public LauncherSettings Load()
     {

@@ -98,7 +98,7 @@ public sealed class BottleTests
     public async Task SettingsStoreSavesTheBottleAndLoadsEmptySettingsFromAMissingOrBrokenFile()
     {
         using var scope = new TestScope();
-        scope.Set("XDG_CONFIG_HOME", scope.Folder("config"));
+        scope.Set("XDG_CONFIG_HOME", Path.Combine(scope.Root, "config"));
         var store = new SettingsStore();
         Assert.Null(store.Load().BottleDriveCPath);
 
