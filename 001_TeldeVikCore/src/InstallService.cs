@@ -185,7 +185,7 @@ public sealed class InstallService
                         manifest.ExpandedBytes)));
                 completedExtract += package.ExpandedBytes;
             }
-            ValidateUoStaging(staging, inventoryPath, manifest, progress);
+            await ValidateUoStagingAsync(staging, inventoryPath, manifest, progress, cancellationToken);
             PromoteUoStaging(paths, staging);
         }
         finally
@@ -288,11 +288,12 @@ public sealed class InstallService
         AtomicWrite(paths.InstallMarker, marker.ToJsonString(new JsonSerializerOptions { WriteIndented = true }));
     }
 
-    private static void ValidateUoStaging(
+    private static async Task ValidateUoStagingAsync(
         string staging,
         string inventoryPath,
         UoPackageManifest manifest,
-        IProgress<InstallProgress>? progress)
+        IProgress<InstallProgress>? progress,
+        CancellationToken cancellationToken)
     {
         var items = JsonSerializer.Deserialize<UoInventoryItem[]>(File.ReadAllText(inventoryPath), new JsonSerializerOptions { PropertyNameCaseInsensitive = true });
         if (items is null || items.Length != manifest.SanitizedFileCount)
@@ -302,7 +303,7 @@ public sealed class InstallService
             var item = items[index];
             var path = SafeCombine(staging, item.RelativePath);
             if (!File.Exists(path) || new FileInfo(path).Length != item.Bytes
-                || !DownloadService.Sha256Async(path, CancellationToken.None).GetAwaiter().GetResult()
+                || !(await DownloadService.Sha256Async(path, cancellationToken))
                     .Equals(item.Sha256, StringComparison.OrdinalIgnoreCase))
                 throw new InvalidDataException($"Falha na verificacao do arquivo UO {item.RelativePath}.");
             if (index % 20 == 0) progress?.Report(new InstallProgress("uo-verify", item.RelativePath, index + 1, items.Length));

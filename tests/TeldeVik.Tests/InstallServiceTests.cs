@@ -35,6 +35,29 @@ public sealed class InstallServiceTests
     }
 
     [Fact]
+    public async Task InstallStopsWhenCancelledWhileTheUoFilesAreVerified()
+    {
+        using var scope = new TestScope();
+        using var server = ManifestServer.Start(scope.Folder("server"), TestScope.FreePort());
+        scope.Set("TELDEVIK_MANIFEST_URL", server.BaseUrl);
+        var paths = new LauncherPaths(scope.Folder("Bottle", "drive_c"));
+        using var cancellation = new CancellationTokenSource();
+
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() =>
+            new InstallService().InstallAsync(paths, new CancelOn("uo-verify", cancellation), cancellation.Token));
+
+        Assert.False(File.Exists(paths.UoClientExecutable));
+    }
+
+    private sealed class CancelOn(string phase, CancellationTokenSource cancellation) : IProgress<InstallProgress>
+    {
+        public void Report(InstallProgress value)
+        {
+            if (value.Phase == phase) cancellation.Cancel();
+        }
+    }
+
+    [Fact]
     public async Task DownloadRefusesAFileWhoseSha256Differs()
     {
         using var scope = new TestScope();
