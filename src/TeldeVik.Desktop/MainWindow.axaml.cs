@@ -1,10 +1,13 @@
 using System;
 using System.Collections.ObjectModel;
+using System.Diagnostics;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using Avalonia.Controls;
 using Avalonia.Interactivity;
+using Avalonia.Media;
+using Avalonia.Platform.Storage;
 using TeldeVik.Core;
 
 namespace TeldeVik.Desktop;
@@ -30,11 +33,7 @@ public partial class MainWindow : Window
         Opened += MainWindow_Opened;
     }
 
-    private async void MainWindow_Opened(object? sender, EventArgs e)
-    {
-        RefreshBottles();
-        await Task.CompletedTask;
-    }
+    private void MainWindow_Opened(object? sender, EventArgs e) => RefreshBottles();
 
     private void RefreshButton_Click(object? sender, RoutedEventArgs e) => RefreshBottles();
 
@@ -134,7 +133,7 @@ public partial class MainWindow : Window
 
     private async void BrowseButton_Click(object? sender, RoutedEventArgs e)
     {
-        var folders = await StorageProvider.OpenFolderPickerAsync(new Avalonia.Platform.Storage.FolderPickerOpenOptions
+        var folders = await StorageProvider.OpenFolderPickerAsync(new FolderPickerOpenOptions
         {
             Title = "Escolha o bottle ou a pasta drive_c",
             AllowMultiple = false
@@ -332,9 +331,9 @@ public partial class MainWindow : Window
         };
 
         StateGlyph.Text = glyph;
-        StateGlyph.Foreground = new Avalonia.Media.SolidColorBrush(Avalonia.Media.Color.Parse(foreground));
-        StateIconBorder.Background = new Avalonia.Media.SolidColorBrush(Avalonia.Media.Color.Parse(background));
-        StateIconBorder.BorderBrush = new Avalonia.Media.SolidColorBrush(Avalonia.Media.Color.Parse(border));
+        StateGlyph.Foreground = new SolidColorBrush(Color.Parse(foreground));
+        StateIconBorder.Background = new SolidColorBrush(Color.Parse(background));
+        StateIconBorder.BorderBrush = new SolidColorBrush(Color.Parse(border));
     }
 
     private void UpdateProgress(InstallProgress value)
@@ -403,7 +402,7 @@ public partial class MainWindow : Window
         try
         {
             // UseShellExecute is needed for a URL to open in the default browser on .NET.
-            System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo
+            Process.Start(new ProcessStartInfo
             {
                 FileName = url,
                 UseShellExecute = true
