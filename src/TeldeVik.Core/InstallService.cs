@@ -1,4 +1,3 @@
-using System.IO.Compression;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 
@@ -53,33 +52,33 @@ public sealed class InstallService
         Directory.CreateDirectory(stagingRoot);
         try
         {
-        foreach (var package in components.Packages)
-        {
-            cancellationToken.ThrowIfCancellationRequested();
-            var archive = Path.Combine(paths.DownloadsDirectory, SafeFileName(package.Name) + ".zip");
-            await EnsureDownloadedAsync(package.Url, archive, package.Sha256, package.Bytes, package.Name, progress, cancellationToken);
-            var temp = Path.Combine(stagingRoot, $"{SafeFileName(package.Name)}-{Guid.NewGuid():N}");
-            Directory.CreateDirectory(temp);
-            progress?.Report(new InstallProgress("extract", package.Name, 0, 0));
-            ArchiveExtractor.ExtractZip(archive, temp, (completed, total) =>
-                progress?.Report(new InstallProgress("extract", package.Name, completed, total)));
-            if (IsDeferredPackage(package.Name)) deferredPackages.Add(new StagedPackage(package, temp));
-            else
+            foreach (var package in components.Packages)
             {
-                ApplyComponentPackage(package, temp, paths);
-                Directory.Delete(temp, true);
+                cancellationToken.ThrowIfCancellationRequested();
+                var archive = Path.Combine(paths.DownloadsDirectory, SafeFileName(package.Name) + ".zip");
+                await EnsureDownloadedAsync(package.Url, archive, package.Sha256, package.Bytes, package.Name, progress, cancellationToken);
+                var temp = Path.Combine(stagingRoot, $"{SafeFileName(package.Name)}-{Guid.NewGuid():N}");
+                Directory.CreateDirectory(temp);
+                progress?.Report(new InstallProgress("extract", package.Name, 0, 0));
+                ArchiveExtractor.ExtractZip(archive, temp, (completed, total) =>
+                    progress?.Report(new InstallProgress("extract", package.Name, completed, total)));
+                if (IsDeferredPackage(package.Name)) deferredPackages.Add(new StagedPackage(package, temp));
+                else
+                {
+                    ApplyComponentPackage(package, temp, paths);
+                    Directory.Delete(temp, true);
+                }
             }
-        }
-        await EnsureUoDataAsync(paths, progress, cancellationToken);
-        ApplyCompatibilityFiles(paths);
-        foreach (var staged in deferredPackages)
-            ApplyComponentPackage(staged.Package, staged.Directory, paths);
-        WriteRuntimeSettings(paths);
-        WriteInstallMarker(paths, components.Version);
-        var verification = Verify(paths);
-        if (!verification.IsReady) throw new InvalidDataException("A instalacao terminou, mas faltam: " + string.Join(", ", verification.MissingFiles));
-        progress?.Report(new InstallProgress("complete", "instalacao", 1, 1));
-        return new InstallResult(true, components.Version, "Instalacao concluida.");
+            await EnsureUoDataAsync(paths, progress, cancellationToken);
+            ApplyCompatibilityFiles(paths);
+            foreach (var staged in deferredPackages)
+                ApplyComponentPackage(staged.Package, staged.Directory, paths);
+            WriteRuntimeSettings(paths);
+            WriteInstallMarker(paths, components.Version);
+            var verification = Verify(paths);
+            if (!verification.IsReady) throw new InvalidDataException("A instalacao terminou, mas faltam: " + string.Join(", ", verification.MissingFiles));
+            progress?.Report(new InstallProgress("complete", "instalacao", 1, 1));
+            return new InstallResult(true, components.Version, "Instalacao concluida.");
         }
         finally
         {
