@@ -399,7 +399,7 @@ public sealed class InstallService
         var rootFull = Path.GetFullPath(root).TrimEnd(Path.DirectorySeparatorChar);
         var prefix = rootFull + Path.DirectorySeparatorChar;
         if (!combined.StartsWith(prefix, StringComparison.Ordinal)
-            && !string.Equals(combined, prefix.TrimEnd(Path.DirectorySeparatorChar), StringComparison.Ordinal))
+            && !string.Equals(combined, rootFull, StringComparison.Ordinal))
             throw new InvalidDataException($"O caminho relativo {relativePath} sai da pasta.");
         return combined;
     }
