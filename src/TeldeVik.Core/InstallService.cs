@@ -252,13 +252,13 @@ public sealed class InstallService
         AtomicWrite(paths.ClassicUoSettings, settings.ToJsonString(new JsonSerializerOptions { WriteIndented = true }));
 
         var storedValues = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
-        if (File.Exists(Path.Combine(paths.RazorDirectory, "settings.csv")))
-            foreach (var line in File.ReadAllLines(Path.Combine(paths.RazorDirectory, "settings.csv")))
+        var settingsPath = Path.Combine(paths.RazorDirectory, "settings.csv");
+        if (File.Exists(settingsPath))
+            foreach (var line in File.ReadAllLines(settingsPath))
             {
                 var split = line.IndexOf(',');
                 if (split > 0) storedValues[line[..split].Trim()] = line[(split + 1)..].Trim();
             }
-        var settingsPath = Path.Combine(paths.RazorDirectory, "settings.csv");
         BackupFileIfPresent(settingsPath, paths.BackupsDirectory, "Razor-settings");
         storedValues["UODataDir"] = paths.WindowsUoDirectory;
         storedValues["UOClient"] = paths.WindowsUoClientExecutable;
